@@ -218,5 +218,3 @@ internal sealed class Updater : IDisposable
 
 	public void Dispose() { http.Dispose(); }
 }
-
-internal enum Answer { Ok, BadLogin, NoServer, Failed }

@@ -15,7 +15,7 @@ namespace IronStar.Launcher
 	}
 
 	/// <summary>What came back from asking: the build to play, or what stood in the way of it.</summary>
-	enum Answer { Ok, BadLogin, BadServer, NoServer }
+	enum Answer { Ok, BadLogin, Failed, NoServer }
 
 	/// <summary>Something went wrong that the player should be told, in their words.</summary>
 	sealed class UpdateException : Exception
