@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// The forms share one display and the log one static file: one test at a time.
+// The windows share one display and one message loop, and the site its ports: one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IronStar.Launcher.Tests

@@ -53,7 +53,7 @@ namespace IronStar.Launcher.Tests
 					site.Put("downloads/latest.json.sig", Encoding.ASCII.GetBytes(Convert.ToBase64String(
 						other.SignData(List, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))));
 				Assert.Equal((Answer.Failed, null, NotSigned), await Ask("secret"));
-				(Answer answer, Latest latest, string why) = await Ask("secret", Harness.NoSite());
+				(Answer answer, _, string why) = await Ask("secret", Harness.NoSite());
 				Assert.Equal(Answer.NoServer, answer);
 				Assert.StartsWith("Can't reach the server", why);
 			}
