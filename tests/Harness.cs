@@ -62,13 +62,14 @@ namespace IronStar.Launcher.Tests
 			}
 		}
 
-		/// <summary>Puts a build in place as an earlier install would have left it.</summary>
-		public static void Installed(Places places, string version, string game)
+		/// <summary>Puts a build in place as an earlier install would have left it, and returns its game.</summary>
+		public static string Installed(Places places, string version, string game)
 		{
 			string exe = Path.Combine(places.Game, version, "Iron Star", "IronStar.exe");
 			Directory.CreateDirectory(Path.GetDirectoryName(exe));
 			File.WriteAllText(exe, game);
 			File.WriteAllText(Path.Combine(places.Game, "current.txt"), version);
+			return exe;
 		}
 	}
 

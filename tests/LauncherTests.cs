@@ -186,8 +186,8 @@ namespace IronStar.Launcher.Tests
 		public void WithNoServerTheInstalledBuildIsPlayed()
 		{
 			string started = Path.Combine(places.Root, "started");
-			Harness.Installed(places, "1.0", "#!/bin/sh\necho played > \"" + started + "\"\n");
-			Process.Start("chmod", "+x \"" + Path.Combine(places.Game, "1.0", "Iron Star", "IronStar.exe") + "\"").WaitForExit();
+			string game = Harness.Installed(places, "1.0", "#!/bin/sh\necho played > \"" + started + "\"\n");
+			Process.Start("chmod", "+x \"" + game + "\"").WaitForExit();
 			LoginStore.Save(places, "ann", "secret");
 
 			using (Window window = new Window(places, Harness.NoSite()))
