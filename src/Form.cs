@@ -208,10 +208,7 @@ namespace IronStar.Launcher
 
 				using (Updater updater = new Updater(places, site, user, password))
 				{
-					Answer answer;
-					Latest latest;
-					string why;
-					(answer, latest, why) = await updater.Ask();
+					(Answer answer, Latest latest, string why) = await updater.Ask();
 					// Only read latest when why is null, because on every other answer there may
 					// be no build to name.
 					Log.Write("asked: " + answer + (why != null ? ", " + why : ", latest " + latest.Version

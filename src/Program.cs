@@ -79,10 +79,7 @@ namespace IronStar.Launcher
 
 			using (Updater updater = new Updater(places, site, login.Substring(0, separator), login.Substring(separator + 1)))
 			{
-				Answer answer;
-				Latest latest;
-				string why;
-				(answer, latest, why) = Task.Run(delegate { return updater.Ask(); }).GetAwaiter().GetResult();
+				(Answer answer, Latest latest, string why) = Task.Run(delegate { return updater.Ask(); }).GetAwaiter().GetResult();
 				Log.Write("check: " + answer + (why != null ? ", " + why : ", latest " + latest.Version
 					+ ", installed " + (updater.Installed ?? "none")));
 
