@@ -54,7 +54,7 @@ namespace IronStar.Launcher
 
 			LauncherForm form = new LauncherForm(places, site);
 
-			//The deliverable picture: the real window, with the sign-in form showing, painted to a file
+			//The picture: the real window, with the sign-in form showing, painted to a file
 			//rather than the screen, so the image is the launcher and not a captured screen full of
 			//whatever else happens to be open.
 			if (picture != null)
