@@ -43,10 +43,10 @@ internal sealed class Updater : IDisposable
 			{
 				var file = Path.Combine(places.Game, "current.txt");
 				if (!File.Exists(file)) return null;
-				var v = File.ReadAllText(file).Trim();
+				var version = File.ReadAllText(file).Trim();
 				// A build counts as installed only while its executable is still there, so a
 				// half-removed folder reads as nothing installed.
-				return File.Exists(GameExe(v)) ? v : null;
+				return File.Exists(GameExe(version)) ? version : null;
 			}
 			catch (Exception) { return null; }
 		}
@@ -80,13 +80,13 @@ internal sealed class Updater : IDisposable
 			if (!Signing.Verifies(json, signature))
 				return (Answer.Failed, null, "The server's build is not signed with Iron Star's key, so it was not installed. Tell whoever sent you the game.");
 
-			var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(json));
+			var list = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(json));
 			var latest = new Latest
 			{
-				Version = (string)d["version"],
-				File = (string)d["file"],
-				Bytes = Convert.ToInt64(d["bytes"]),
-				Sha256 = ((string)d["sha256"]).ToLowerInvariant(),
+				Version = (string)list["version"],
+				File = (string)list["file"],
+				Bytes = Convert.ToInt64(list["bytes"]),
+				Sha256 = ((string)list["sha256"]).ToLowerInvariant(),
 			};
 			// The version becomes a folder name under places.Game, so characters that are invalid
 			// in a file name are turned away.
